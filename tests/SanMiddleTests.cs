@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using Xunit;
-using BelleTia;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -173,6 +172,7 @@ namespace BelleTia.Tests
             Assert.Equal(0, middle.SecureErase(0, "secret", 1));
             Assert.Equal(NativeMethods.SECURE_ERASE_STATUS.Erased, middle.GetSecurityEraseStatus());
             Assert.Equal(0, middle.CreateUSBBootSE(2));
+            Assert.True(middle.CreateUSBBootSE(1) < 0);
             Select(0);
             Assert.False(middle.IsSupportSecureErase());
         }
@@ -197,6 +197,7 @@ namespace BelleTia.Tests
             Assert.Equal(0, middle.PSIDRevert("PSID0123456789ABCDEF0123456789AB"));
             Assert.False(middle.IsActivatedSecurityDrive());
             Assert.Equal(0, middle.CreateUSBBootPSID(2));
+            Assert.True(middle.CreateUSBBootPSID(0) < 0);
         }
 
         [Fact]
