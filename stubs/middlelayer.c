@@ -54,11 +54,12 @@ static int put(const char *path, const char *fmt, ...)
     return fclose(f) ? -1 : 0;
 }
 
-/* A firmware file holds the model on its first line and the version on its second. */
-static int read_fw(const char *path, char *version)
+/* A firmware file holds the model on its first line and the version on its second. It is taken
+   only for the selected drive's model, when that drive supports the update way (FFU_MTHOOD_TYPE). */
+static int read_fw(const char *path, int method, char *version)
 {
     char model[64];
-    FILE *f = sel && path ? fopen(path, "r") : NULL;
+    FILE *f = sel && sel->ffu >> method & 1 && path ? fopen(path, "r") : NULL;
     int n = f ? fscanf(f, "%63[^\n]\n%15s", model, version) : 0;
     if (f) fclose(f);
     return n == 2 && !strcmp(model, sel->dev.model) ? 0 : -1;
@@ -191,7 +192,7 @@ int UpdateFirmwareInWindows(const char *fwPath, progress_cb cb)
 {
     char v[16];
     TRACE();
-    if (read_fw(fwPath, v) || !(sel->ffu & 1)) return -1;
+    if (read_fw(fwPath, 0, v)) return -1;
     progress(cb, 20);
     snprintf(sel->dev.fw, 16, "%s", v);
     return 0;
@@ -201,7 +202,7 @@ int CreateISOImage(const char *isoFile, const char *fwPath)
 {
     char v[16];
     TRACE();
-    if (read_fw(fwPath, v) || !(sel->ffu & 2)) return -1;
+    if (read_fw(fwPath, 1, v)) return -1;
     return put(isoFile, "ISO\n%s\n%s\n", sel->dev.model, v);
 }
 
@@ -209,7 +210,7 @@ int CreateUSBBootFFU(int iDriveNumber, const char *fwPath)
 {
     char v[16];
     TRACE();
-    if (read_fw(fwPath, v) || !(sel->ffu & 4)) return -1;
+    if (read_fw(fwPath, 2, v)) return -1;
     return usb_boot(iDriveNumber, sel->dev.model, v);
 }
 
@@ -217,7 +218,7 @@ int UpdateFirmwareMediaLess(const char *fwPath, char *uuid)
 {
     char v[16];
     TRACE();
-    if (read_fw(fwPath, v) || !(sel->ffu & 8)) return -1;
+    if (read_fw(fwPath, 3, v)) return -1;
     snprintf(pending, sizeof pending, "%08lx-%04x-4000-8000-%012d", (long)time(NULL), ++seq & 0xffff, sel->dev.num);
     strcpy(uuid, pending);
     return 0;
