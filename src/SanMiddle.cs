@@ -55,8 +55,7 @@ namespace BelleTia
             IntPtr pnt = NativeMethods.GetDeviceInfo(index);
             // The struct is copied into managed memory; the index goes to the native side
             // unchecked, and the pointer is not freed here.
-            NativeMethods.device_list device = (NativeMethods.device_list)Marshal.PtrToStructure(pnt, typeof(NativeMethods.device_list));
-            return device;
+            return (NativeMethods.device_list)Marshal.PtrToStructure(pnt, typeof(NativeMethods.device_list));
         }
 
         public int SelectDevicebyDriveNum(int devType, int driveNum)
