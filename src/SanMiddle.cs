@@ -250,7 +250,6 @@ namespace BelleTia
         public void ClosePerfMonitor()
         {
             NativeMethods.ClosePerfMonitor();
-            return ;
         }
 
         public int GetPerfMonitorData(ref NativeMethods.PerfMonitorData monitorStruct)
